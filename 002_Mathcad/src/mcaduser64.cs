@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+using SMath.Math;
+using SMath.Math.Numeric;
+using SMath.Math.Symbolic;
+using SMath.Manager;
+
+namespace Mathcad
+{
+    public class Manager : IDisposable
+    {
+        public static List<TermInfo> TermInfos = new List<TermInfo>();
+        public static List<FunctionInfo> Functions = new List<FunctionInfo>();
+        public static List<ErrorTable> ErrorMessages = new List<ErrorTable>();
+        public static List<long> Libraries = new List<long>();
+
+        static void Log(string format, params object[] args)
+        {
+            Log(string.Format(format, args));
+        }
+
+        public static Assembly ExecAssembly
+        {
+            get
+            {
+                return Assembly.GetExecutingAssembly();
+            }
+        }
+
+        public static string AssemblyDirectory
+        {
+            get
+            {
+                string codeBase = Assembly.GetExecutingAssembly().CodeBase;
+                // CodeBase is a URI; converting to LocalPath turns it into a file system path
+                // before taking the directory.
+                return Path.GetDirectoryName(new Uri(codeBase).LocalPath);
+            }
+        }
+
+        public static string AssemblyFileName
+        {
+            get
+            {
+                string codeBase = Assembly.GetExecutingAssembly().CodeBase;
+                return Path.GetFileName(new Uri(codeBase).LocalPath);
+            }
+        }
+
+        public static string LogFile
+        {
+            get
+            {
+                // The log sits beside the assembly and shares its base name, e.g. "mcaduser64.dll"
+                // gives "mcaduser64.log" in the same directory.
+                return Path.Combine(AssemblyDirectory, Path.GetFileNameWithoutExtension(AssemblyFileName) + ".log");
+            }
+        }
+
+        void EmptyHookA()
+        {
+        }
+
+        void EmptyHookB()
+        {
+        }
+
+        public static void LogInfo(string format, params object[] list)
+        {
+            Log(string.Format("[INFO ] " + format, list));
+        }
+        public static void LogInfo(string text)
+        {
+            Log("[INFO ] " + text);
+        }
+        public static void LogError(string format, params object[] list)
+        {
+            Log(string.Format("[ERROR] " + format, list));
+        }
+        public static void LogError(string text)
+        {
+            Log("[ERROR] " + text);
+        }
+
+        /// <summary>
+        /// Unloads every native library recorded in Libraries, skipping zero handles, then deletes
+        /// the log file if present; always returns true. Libraries is not cleared, so a second call
+        /// frees the same handles again.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static unsafe bool FreeLibraries()
+        {
+            // Manual enumerator loop; an empty list skips the do-while entirely.
+            System.Collections.Generic.List<long>.Enumerator enumerator = Manager.Libraries.GetEnumerator();
+            if (enumerator.MoveNext())
+            {
+                do
+                {
+                    long handle = enumerator.Current;
+                    if (handle != 0L)
+                    {
+                        Module1.FreeLibrary(handle);
+                    }
+                } while (enumerator.MoveNext());
+            }
+            // Deleting the log here means a session's log lines are gone once libraries are freed.
+            if (File.Exists(Manager.LogFile))
+                File.Delete(Manager.LogFile);
+            return true;
+        }
+    
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static unsafe bool CreateUserErrorMessageTable(HINSTANCE__* hInstance, uint count, sbyte** items)
+        {
+            ErrorMessages.Add(new ErrorTable(hInstance, count, items));
+    
+            return true;
+        }
+
+    	public static unsafe sbyte* MathcadAllocate(uint size)
+        {
+            // calloc with one element of size bytes returns zero-filled memory; memory from here
+            // is released through MathcadFree.
+            return (sbyte*)Module1.calloc(1uL, size);
+        }
+        public static unsafe void MathcadFree(sbyte* memory) 
+        {
+            sbyte* ptr = memory;
+            // A null pointer is accepted and ignored.
+            if (ptr != null)
+            {   
+                Module1.free(ptr);
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+    	public static bool isUserInterrupted() 
+        {
+            return false;
+         }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+        }
+        /// <summary>
+        /// Standard dispose pattern; the virtual overload does nothing here, so disposing releases
+        /// no libraries.
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }      
+    }
+
+    public class ErrorTable
+    {
+        public unsafe HINSTANCE__* hInstance;
+        public uint Count;
+        public String[] Items;
+    }
+
+    public class FunctionInfo
+    {
+        public unsafe HINSTANCE__* hInstance;
+
+        /// int8*
+        public unsafe sbyte* lpstrName;
+
+        /// int8*
+        public unsafe sbyte* lpstrParameters;
+
+        /// int8*
+        public unsafe sbyte* lpstrDescription;
+
+        /// uint32
+        public uint returnType;
+
+        /// uint32
+        public uint nArgs;
+
+        /// uint32[]
+        public uint[] argType;
+    }
+}
