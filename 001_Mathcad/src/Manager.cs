@@ -5,8 +5,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using SMath.Manager;
-using SMath.Math.Numeric;
-using SMath.Math.Symbolic;
 
 namespace Mathcad
 {
@@ -16,6 +14,7 @@ namespace Mathcad
         public unsafe sbyte* lpstrName;
         public unsafe sbyte* lpstrParameters;
         public unsafe sbyte* lpstrDescription;
+        public unsafe void* lpfnMyCFunction;
         public uint returnType;
         public uint nArgs;
         public uint[] argType;
@@ -119,6 +118,11 @@ namespace Mathcad
         private static void Log(string format, params object[] list)
         {
             Log(string.Format(format, list));
+        }
+
+        private static void Log(string text)
+        {
+            File.AppendAllText(LogFile, text + Environment.NewLine);
         }
 
         private void DisposeManaged()
@@ -311,6 +315,14 @@ namespace Mathcad
             return getResult;
         }
 
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static unsafe bool CreateUserFunction(HINSTANCE__* hInstance, tagFUNCTIONINFO* functionInfo)
+        {
+            Functions.Add(new FunctionInfo(hInstance, functionInfo));
+            bool getResult = true;
+            return getResult;
+        }
+
         public static unsafe sbyte* MathcadAllocate(uint size)
         {
             sbyte* getResult;
@@ -337,5 +349,40 @@ namespace Mathcad
             bool getResult = false;
             return getResult;
         }
+    }
+
+    public struct HINSTANCE__
+    {
+        public int unused;
+    }
+
+    /// <summary>
+    /// A user function's record as FunctionInfo's constructor reads it: six 4-byte slots, then
+    /// ten argument types.
+    /// </summary>
+    public unsafe struct tagFUNCTIONINFO
+    {
+        public int lpstrName;
+        public int lpstrParameters;
+        public int lpstrDescription;
+        public int lpfnMyCFunction;
+        public uint returnType;
+        public uint nArgs;
+        public fixed uint argType[10];
+    }
+
+    internal static unsafe class Module1
+    {
+        [DllImport("kernel32")]
+        public static extern HINSTANCE__* LoadLibraryW(char* lpLibFileName);
+
+        [DllImport("kernel32")]
+        public static extern int FreeLibrary(HINSTANCE__* hLibModule);
+
+        [DllImport("msvcrt")]
+        public static extern void* calloc(uint count, uint size);
+
+        [DllImport("msvcrt")]
+        public static extern void free(void* memory);
     }
 }

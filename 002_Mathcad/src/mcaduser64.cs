@@ -4,9 +4,6 @@ using System.Reflection;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
-using SMath.Math;
-using SMath.Math.Numeric;
-using SMath.Math.Symbolic;
 using SMath.Manager;
 
 namespace Mathcad
@@ -21,6 +18,11 @@ namespace Mathcad
         static void Log(string format, params object[] args)
         {
             Log(string.Format(format, args));
+        }
+
+        static void Log(string text)
+        {
+            File.AppendAllText(LogFile, text + Environment.NewLine);
         }
 
         public static Assembly ExecAssembly
@@ -163,6 +165,17 @@ namespace Mathcad
         public unsafe HINSTANCE__* hInstance;
         public uint Count;
         public String[] Items;
+
+        public unsafe ErrorTable(HINSTANCE__* hInstance, uint count, sbyte** items)
+        {
+            this.hInstance = hInstance;
+            Count = count;
+            Items = new String[count];
+            for (uint i = 0; i < count; i++)
+            {
+                Items[i] = new String(items[i]);
+            }
+        }
     }
 
     public class FunctionInfo
@@ -186,5 +199,22 @@ namespace Mathcad
 
         /// uint32[]
         public uint[] argType;
+    }
+
+    public struct HINSTANCE__
+    {
+        public int unused;
+    }
+
+    internal static unsafe class Module1
+    {
+        [DllImport("kernel32")]
+        public static extern int FreeLibrary(long hLibModule);
+
+        [DllImport("msvcrt")]
+        public static extern void* calloc(ulong count, ulong size);
+
+        [DllImport("msvcrt")]
+        public static extern void free(void* memory);
     }
 }
