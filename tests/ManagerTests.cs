@@ -39,6 +39,8 @@ public class ManagerTests
         Assert.True(Manager.LoadLibraries(folder));
 
         Assert.Single(Manager.Libraries);
+        // The loader stand-in maps each library it loads, so the process's maps show it until freed.
+        Assert.Contains(match, File.ReadAllText("/proc/self/maps"));
         string log = File.ReadAllText(Manager.LogFile);
         Assert.Contains("[INFO ] [LoadLibraries] begin:", log);
         Assert.Contains("[INFO ] [LoadLibraries] " + match + " loaded.", log);
@@ -46,6 +48,7 @@ public class ManagerTests
         Assert.Contains("c.dll (?)", log);
         Assert.EndsWith("[INFO ] [LoadLibraries] end." + Environment.NewLine, log);
         Assert.True(Manager.FreeLibraries());
+        Assert.DoesNotContain(match, File.ReadAllText("/proc/self/maps"));
         Assert.False(File.Exists(Manager.LogFile));
     }
 
@@ -90,7 +93,9 @@ public class ManagerTests
     public unsafe void CreateUserFunctionRegistersFunctionInfo()
     {
         tagFUNCTIONINFO record = new tagFUNCTIONINFO();
-        record.lpfnMyCFunction = 0x1234;
+        IntPtr name = Marshal.StringToHGlobalAnsi("f");
+        record.lpstrName = (sbyte*)name;
+        record.lpfnMyCFunction = (void*)0x1234;
         record.returnType = 7;
         record.nArgs = 2;
         record.argType[0] = 3;
@@ -101,6 +106,8 @@ public class ManagerTests
 
         Assert.Equal(before + 1, Manager.Functions.Count);
         FunctionInfo function = Manager.Functions[before];
+        Marshal.FreeHGlobal(name);
+        Assert.Equal(name, (IntPtr)function.lpstrName);
         Assert.Equal((IntPtr)0x1234, (IntPtr)function.lpfnMyCFunction);
         Assert.Equal(7u, function.returnType);
         Assert.Equal(2u, function.nArgs);

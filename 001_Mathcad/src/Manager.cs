@@ -21,23 +21,23 @@ namespace Mathcad
         public unsafe FunctionInfo(HINSTANCE__* hInstance, tagFUNCTIONINFO* pFuncInfo)
         {
             this.hInstance = hInstance;
-            // The structure is read as consecutive 32-bit slots: name at 0, parameters at 4,
-            // description at 8, function pointer at 12, return type at 16, argument count at 20,
-            // and argument types from 24 on. Each pointer slot is read as a 4-byte int.
-            lpstrName = (sbyte*)(*(int*)pFuncInfo);
-            lpstrParameters = (sbyte*)(*(int*)((byte*)pFuncInfo + 4));
-            lpstrDescription = (sbyte*)(*(int*)((byte*)pFuncInfo + 8));
-            lpfnMyCFunction = (void*)(*(int*)((byte*)pFuncInfo + 12));
-            returnType = (uint)(*(int*)((byte*)pFuncInfo + 16));
-            nArgs = (uint)(*(int*)((byte*)pFuncInfo + 20));
+            // The pointers take the process's pointer size: in a 32-bit process the name sits at 0,
+            // parameters at 4, description at 8, function pointer at 12, return type at 16,
+            // argument count at 20, and argument types from 24 on.
+            lpstrName = pFuncInfo->lpstrName;
+            lpstrParameters = pFuncInfo->lpstrParameters;
+            lpstrDescription = pFuncInfo->lpstrDescription;
+            lpfnMyCFunction = pFuncInfo->lpfnMyCFunction;
+            returnType = pFuncInfo->returnType;
+            nArgs = pFuncInfo->nArgs;
             // Only the first nArgs slots of this array are filled. The rest stay zero.
             argType = new uint[10];
             uint num = 0;
             while (num < nArgs)
             {
-                // Argument type n sits at 24 + n * 4. For example, the third argument (n = 2) is
-                // read from offset 32.
-                argType[(int)num] = (uint)(*(int*)((byte*)pFuncInfo + 24 + num * 4));
+                // Argument type n sits 4 * n bytes after the first, e.g. at 24 + n * 4 in a
+                // 32-bit process.
+                argType[(int)num] = pFuncInfo->argType[num];
                 num += 1;
             }
         }
@@ -107,9 +107,9 @@ namespace Mathcad
         public static List<FunctionInfo> Functions = new List<FunctionInfo>();
         public static List<ErrorTable> ErrorMessages = new List<ErrorTable>();
         /// <summary>
-        /// Module handles are stored as int, and FreeLibraries casts them back to HINSTANCE__*.
+        /// Module handles are stored as long, and FreeLibraries casts them back to HINSTANCE__*.
         /// </summary>
-        public static List<int> Libraries = new List<int>();
+        public static List<long> Libraries = new List<long>();
 
         public Manager()
         {
@@ -205,13 +205,23 @@ namespace Mathcad
                 {
                     string item = array[i];
                     BinaryReader fs = new BinaryReader(new FileStream(item, FileMode.Open, FileAccess.Read));
-                    // Offset 60 (0x3C) in the DOS header holds the file offset of the PE header.
-                    // Adding 4 skips the "PE\0\0" signature, so the next read lands on the COFF
-                    // Machine field.
-                    fs.BaseStream.Seek(60L, SeekOrigin.Begin);
-                    uint peOffset = fs.ReadUInt32() + 4;
-                    fs.BaseStream.Seek((long)((ulong)peOffset), SeekOrigin.Begin);
-                    ushort machineType = fs.ReadUInt16();
+                    ushort machineType;
+                    try
+                    {
+                        // Offset 60 (0x3C) in the DOS header holds the file offset of the PE header.
+                        // Adding 4 skips the "PE\0\0" signature, so the next read lands on the COFF
+                        // Machine field.
+                        fs.BaseStream.Seek(60L, SeekOrigin.Begin);
+                        uint peOffset = fs.ReadUInt32() + 4;
+                        fs.BaseStream.Seek((long)((ulong)peOffset), SeekOrigin.Begin);
+                        machineType = fs.ReadUInt16();
+                    }
+                    catch
+                    {
+                        // A file too short to read is closed before the error goes on.
+                        fs.Close();
+                        throw;
+                    }
                     bool is64bit = Marshal.SizeOf(typeof(IntPtr)) == 8;
                     // 0x8664 is the AMD64 machine type and 0x14C is i386. A DLL is loaded only
                     // when its machine type matches the pointer size of the running process,
@@ -257,7 +267,7 @@ namespace Mathcad
                         // handle is never recorded for FreeLibraries.
                         if (hInstance != null)
                         {
-                            Libraries.Add((int)hInstance);
+                            Libraries.Add((long)hInstance);
                             LogInfo("[LoadLibraries] {0} loaded.", new object[]
                             {
                                 item
@@ -287,7 +297,7 @@ namespace Mathcad
         public static unsafe bool FreeLibraries()
         {
             bool getResult;
-            foreach (int hInstance in Libraries)
+            foreach (long hInstance in Libraries)
             {
                 // Zero handles are skipped, so only handles that were actually recorded get passed
                 // to FreeLibrary.
@@ -357,15 +367,15 @@ namespace Mathcad
     }
 
     /// <summary>
-    /// A user function's record as FunctionInfo's constructor reads it: six 4-byte slots, then
-    /// ten argument types.
+    /// A user function's record as FunctionInfo's constructor reads it: four pointers, then the
+    /// return type, the argument count and ten argument types.
     /// </summary>
     public unsafe struct tagFUNCTIONINFO
     {
-        public int lpstrName;
-        public int lpstrParameters;
-        public int lpstrDescription;
-        public int lpfnMyCFunction;
+        public sbyte* lpstrName;
+        public sbyte* lpstrParameters;
+        public sbyte* lpstrDescription;
+        public void* lpfnMyCFunction;
         public uint returnType;
         public uint nArgs;
         public fixed uint argType[10];

@@ -1,12 +1,16 @@
 /* Stand-in for the Windows loader (kernel32's LoadLibraryW and FreeLibrary), which this machine
-   does not have. It maps nothing: LoadLibraryW checks that the file opens and starts with "MZ" and
-   gives out a small handle for it; FreeLibrary takes back a handle that it gave out. */
+   does not have. LoadLibraryW maps a file that starts with "MZ" read-only and gives out the address
+   of the mapping as its handle, as the loader gives out a module's base address; FreeLibrary unmaps
+   a mapping that it gave out. Nothing in the file is run. */
+#include <fcntl.h>
 #include <stdint.h>
-#include <stdio.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <unistd.h>
 
 #define MAX_HANDLES 256
 
-static char in_use[MAX_HANDLES + 1];
+static struct { void *address; size_t size; } modules[MAX_HANDLES];
 
 void *LoadLibraryW(const uint16_t *path)
 {
@@ -32,31 +36,40 @@ void *LoadLibraryW(const uint16_t *path)
     }
     name[n] = '\0';
 
-    FILE *file = fopen(name, "rb");
-    if (file == NULL)
+    int file = open(name, O_RDONLY);
+    if (file < 0)
         return NULL;
-    char magic[2] = { 0 };
-    size_t read = fread(magic, 1, 2, file);
-    fclose(file);
-    if (read != 2 || magic[0] != 'M' || magic[1] != 'Z')
+    struct stat info;
+    void *address = MAP_FAILED;
+    if (fstat(file, &info) == 0 && info.st_size >= 2)
+        address = mmap(NULL, (size_t)info.st_size, PROT_READ, MAP_PRIVATE, file, 0);
+    close(file);
+    if (address == MAP_FAILED)
         return NULL;
-
-    for (intptr_t handle = 1; handle <= MAX_HANDLES; handle++)
+    const char *magic = address;
+    for (int i = 0; magic[0] == 'M' && magic[1] == 'Z' && i < MAX_HANDLES; i++)
     {
-        if (!in_use[handle])
+        if (modules[i].address == NULL)
         {
-            in_use[handle] = 1;
-            return (void *)handle;
+            modules[i].address = address;
+            modules[i].size = (size_t)info.st_size;
+            return address;
         }
     }
+    munmap(address, (size_t)info.st_size);
     return NULL;
 }
 
 int FreeLibrary(void *module)
 {
-    intptr_t handle = (intptr_t)module;
-    if (handle < 1 || handle > MAX_HANDLES || !in_use[handle])
-        return 0;
-    in_use[handle] = 0;
-    return 1;
+    for (int i = 0; module != NULL && i < MAX_HANDLES; i++)
+    {
+        if (modules[i].address == module)
+        {
+            munmap(module, modules[i].size);
+            modules[i].address = NULL;
+            return 1;
+        }
+    }
+    return 0;
 }
