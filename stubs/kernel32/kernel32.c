@@ -47,13 +47,16 @@ void *LoadLibraryW(const uint16_t *path)
     if (address == MAP_FAILED)
         return NULL;
     const char *magic = address;
-    for (int i = 0; magic[0] == 'M' && magic[1] == 'Z' && i < MAX_HANDLES; i++)
+    if (magic[0] == 'M' && magic[1] == 'Z')
     {
-        if (modules[i].address == NULL)
+        for (int i = 0; i < MAX_HANDLES; i++)
         {
-            modules[i].address = address;
-            modules[i].size = (size_t)info.st_size;
-            return address;
+            if (modules[i].address == NULL)
+            {
+                modules[i].address = address;
+                modules[i].size = (size_t)info.st_size;
+                return address;
+            }
         }
     }
     munmap(address, (size_t)info.st_size);
