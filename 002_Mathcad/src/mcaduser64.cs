@@ -63,11 +63,11 @@ namespace Mathcad
             }
         }
 
-        void EmptyHookA()
+        void DisposeManaged()
         {
         }
 
-        void EmptyHookB()
+        void DisposeUnmanaged()
         {
         }
 
