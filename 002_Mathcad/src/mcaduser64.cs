@@ -96,22 +96,16 @@ namespace Mathcad
         [return: MarshalAs(UnmanagedType.U1)]
         public static unsafe bool FreeLibraries()
         {
-            // Manual enumerator loop; an empty list skips the do-while entirely.
-            System.Collections.Generic.List<long>.Enumerator enumerator = Manager.Libraries.GetEnumerator();
-            if (enumerator.MoveNext())
+            foreach (long handle in Libraries)
             {
-                do
+                if (handle != 0L)
                 {
-                    long handle = enumerator.Current;
-                    if (handle != 0L)
-                    {
-                        Module1.FreeLibrary(handle);
-                    }
-                } while (enumerator.MoveNext());
+                    Module1.FreeLibrary(handle);
+                }
             }
             // Deleting the log here means a session's log lines are gone once libraries are freed.
-            if (File.Exists(Manager.LogFile))
-                File.Delete(Manager.LogFile);
+            if (File.Exists(LogFile))
+                File.Delete(LogFile);
             return true;
         }
     
@@ -123,27 +117,26 @@ namespace Mathcad
             return true;
         }
 
-    	public static unsafe sbyte* MathcadAllocate(uint size)
+        public static unsafe sbyte* MathcadAllocate(uint size)
         {
             // calloc with one element of size bytes returns zero-filled memory; memory from here
             // is released through MathcadFree.
             return (sbyte*)Module1.calloc(1uL, size);
         }
-        public static unsafe void MathcadFree(sbyte* memory) 
+        public static unsafe void MathcadFree(sbyte* memory)
         {
-            sbyte* ptr = memory;
             // A null pointer is accepted and ignored.
-            if (ptr != null)
-            {   
-                Module1.free(ptr);
+            if (memory != null)
+            {
+                Module1.free(memory);
             }
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
-    	public static bool isUserInterrupted() 
+        public static bool isUserInterrupted()
         {
             return false;
-         }
+        }
 
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
