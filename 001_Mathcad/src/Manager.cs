@@ -37,7 +37,7 @@ namespace Mathcad
             {
                 // Argument type n sits 4 * n bytes after the first, e.g. at 24 + n * 4 in a
                 // 32-bit process.
-                argType[(int)num] = pFuncInfo->argType[num];
+                argType[num] = pFuncInfo->argType[num];
                 num += 1;
             }
         }
@@ -53,13 +53,13 @@ namespace Mathcad
             this.hInstance = hInstance;
             Count = nErrorMessages;
             // When nErrorMessages is zero, the result is an empty array and the loop does not run.
-            Items = new string[(int)nErrorMessages];
+            Items = new string[nErrorMessages];
             uint Counter = 0;
             while (Counter < nErrorMessages)
             {
                 // Each entry is read as a null-terminated 8-bit string and copied into a managed
                 // string. After construction, Items no longer points into the caller's table.
-                Items[(int)Counter] = new string(ErrorMessageTable[(int)Counter]);
+                Items[Counter] = new string(ErrorMessageTable[Counter]);
                 Counter += 1;
             }
         }
@@ -154,7 +154,7 @@ namespace Mathcad
         {
             Dispose(true);
             // SuppressFinalize stops a later finalizer call from running Dispose(false) again.
-            System.GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
 
         public static void LogInfo(string format, params object[] list)
@@ -200,10 +200,8 @@ namespace Mathcad
 
                 LogInfo("[LoadLibraries] begin:");
 
-                string[] array = files;
-                for (int i = 0; i < array.Length; i++)
+                foreach (string item in files)
                 {
-                    string item = array[i];
                     BinaryReader fs = new BinaryReader(new FileStream(item, FileMode.Open, FileAccess.Read));
                     ushort machineType;
                     try
@@ -213,7 +211,7 @@ namespace Mathcad
                         // Machine field.
                         fs.BaseStream.Seek(60L, SeekOrigin.Begin);
                         uint peOffset = fs.ReadUInt32() + 4;
-                        fs.BaseStream.Seek((long)((ulong)peOffset), SeekOrigin.Begin);
+                        fs.BaseStream.Seek(peOffset, SeekOrigin.Begin);
                         machineType = fs.ReadUInt16();
                     }
                     catch
