@@ -259,7 +259,7 @@ namespace Mathcad
                         HINSTANCE__* hInstance;
                         fixed (char* path = item)
                         {
-                            hInstance = Module1.LoadLibraryW(path);
+                            hInstance = NativeMethods.LoadLibraryW(path);
                         }
                         // A failed load returns null. That file is skipped silently, and its
                         // handle is never recorded for FreeLibraries.
@@ -301,7 +301,7 @@ namespace Mathcad
                 // to FreeLibrary.
                 if (hInstance != 0)
                 {
-                    Module1.FreeLibrary((HINSTANCE__*)hInstance);
+                    NativeMethods.FreeLibrary((HINSTANCE__*)hInstance);
                 }
             }
 
@@ -336,7 +336,7 @@ namespace Mathcad
             sbyte* getResult;
             // calloc with a count of 1 and an element size of size returns size zero-filled bytes.
             // MathcadFree must be used to release them.
-            sbyte* tmp = (sbyte*)Module1.calloc(1u, size);
+            sbyte* tmp = (sbyte*)NativeMethods.calloc(1u, size);
             getResult = tmp;
             return getResult;
         }
@@ -346,7 +346,7 @@ namespace Mathcad
             // A null buffer is ignored, so freeing the result of a failed allocation does nothing.
             if (buffer != null)
             {
-                Module1.free((void*)buffer);
+                NativeMethods.free((void*)buffer);
             }
         }
 
@@ -379,7 +379,7 @@ namespace Mathcad
         public fixed uint argType[10];
     }
 
-    internal static unsafe class Module1
+    internal static unsafe class NativeMethods
     {
         [DllImport("kernel32")]
         public static extern HINSTANCE__* LoadLibraryW(char* lpLibFileName);

@@ -100,7 +100,7 @@ namespace Mathcad
             {
                 if (handle != 0L)
                 {
-                    Module1.FreeLibrary(handle);
+                    NativeMethods.FreeLibrary(handle);
                 }
             }
             // Deleting the log here means a session's log lines are gone once libraries are freed.
@@ -121,14 +121,14 @@ namespace Mathcad
         {
             // calloc with one element of size bytes returns zero-filled memory; memory from here
             // is released through MathcadFree.
-            return (sbyte*)Module1.calloc(1uL, size);
+            return (sbyte*)NativeMethods.calloc(1uL, size);
         }
         public static unsafe void MathcadFree(sbyte* memory)
         {
             // A null pointer is accepted and ignored.
             if (memory != null)
             {
-                Module1.free(memory);
+                NativeMethods.free(memory);
             }
         }
 
@@ -199,7 +199,7 @@ namespace Mathcad
         public int unused;
     }
 
-    internal static unsafe class Module1
+    internal static unsafe class NativeMethods
     {
         [DllImport("kernel32")]
         public static extern int FreeLibrary(long hLibModule);
