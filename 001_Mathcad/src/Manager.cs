@@ -346,7 +346,7 @@ namespace Mathcad
             // A null buffer is ignored, so freeing the result of a failed allocation does nothing.
             if (buffer != null)
             {
-                NativeMethods.free((void*)buffer);
+                NativeMethods.free(buffer);
             }
         }
 
