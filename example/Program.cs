@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Mathcad;
 
-// Does the host program's part with the 001 part: loads the user DLLs of the folder given as the
+// Does the host program's part with the mcaduser part: loads the user DLLs of the folder given as the
 // argument, prints the log and how many libraries were loaded, then frees them.
 class Program
 {
